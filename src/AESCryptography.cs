@@ -178,9 +178,9 @@ namespace PRIBEVIO.Security
             // Unpad the results buffer: last byte has the padding
             // amount (1-16).  Just look at the last byte.
 
-            bool hasPadding = true;
             byte lastByte = results[results.Length - 1];
-            for (int i = 0; i < lastByte; ++i)
+            bool hasPadding = lastByte <= blockSize;
+            for (int i = 0; hasPadding && i < lastByte; ++i)
             {
                 if (results[results.Length - 1 - i] != lastByte)
                 {
