@@ -15,7 +15,7 @@ namespace PRIBEVIO.Security.Example
             byte[] decrypted = bob.DecrypttGCQ(alice.GetPublicKeyBytes(), encrypted);
 
             Console.WriteLine("Encrypted: " + Convert.ToHexString(encrypted));
-            Console.WriteLine("Decrypted: " + Encoding.ASCII.GetString(decrypted));
+            Console.WriteLine("Decrypted: " + Encoding.UTF8.GetString(decrypted));
         }
     }
 }

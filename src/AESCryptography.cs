@@ -75,7 +75,7 @@ namespace PRIBEVIO.Security
               inputOffset + inputLength <= input.Length);
 
             int blockSize = aesEncrypt.GetBlockSize();
-            byte[] results = new byte[AesUtils.AlignToBlockSize(Math.Max(inputLength, 1),
+            byte[] results = new byte[AesUtils.AlignToBlockSize(inputLength + 1,
               blockSize)];
 
             int offset = 0;

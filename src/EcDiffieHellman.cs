@@ -53,7 +53,7 @@ namespace PRIBEVIO.Security
         public byte[] EncryptGCQ(byte[] otherPartyPublicKey, string bytesToBeEncrypted)
         {
             var sharedSecret = GenerateSharedSecretHashed(otherPartyPublicKey);
-            var toBeEncrypted = Encoding.ASCII.GetBytes(bytesToBeEncrypted);
+            var toBeEncrypted = Encoding.UTF8.GetBytes(bytesToBeEncrypted);
 
             Aes128Encryptor encryptor = new Aes128Encryptor(sharedSecret); 
             var encryptedBytes = encryptor.Encrypt(toBeEncrypted);

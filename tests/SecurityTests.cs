@@ -41,7 +41,7 @@ namespace PRIBEVIO.Security.Tests
             byte[] encrypted = alice.EncryptGCQ(bob.GetPublicKeyBytes(), text);
             byte[] decrypted = bob.DecrypttGCQ(alice.GetPublicKeyBytes(), encrypted);
 
-            Assert.Equal(text, Encoding.ASCII.GetString(decrypted));
+            Assert.Equal(text, Encoding.UTF8.GetString(decrypted));
         }
 
         [Fact]
@@ -101,6 +101,12 @@ namespace PRIBEVIO.Security.Tests
 
             var decryptor = new Aes128Decryptor(keyAndIv, 8);
             Assert.Equal(text, decryptor.Decrypt(expected));
+
+            // Block-aligned input that ends like padding keeps all its bytes.
+            byte[] aligned = Enumerable.Repeat((byte) 1, 16).ToArray();
+            encryptor.Reset();
+            decryptor.Reset();
+            Assert.Equal(aligned, decryptor.Decrypt(encryptor.Encrypt(aligned)));
             Assert.Throws<ArgumentException>(() => decryptor.Decrypt(new byte[15]));
         }
     }
