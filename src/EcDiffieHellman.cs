@@ -88,16 +88,16 @@ namespace PRIBEVIO.Security
 
             var publicParams = (ECPublicKeyParameters) aKeyPair.Public;
 
-            byte[] y1 = publicParams.Q.GetEncoded(false);
+            byte[] encodedPoint = publicParams.Q.GetEncoded(false);
 
-            byte[] y4 = new byte[y1.Length - 1];
+            byte[] rawKey = new byte[encodedPoint.Length - 1];
 
-            Array.Copy(y1, 1, y4, 0, y4.Length);
+            Array.Copy(encodedPoint, 1, rawKey, 0, rawKey.Length);
 
             var ECKey = new byte[] {0x45, 0x43, 0x4B, 0x35}; // "ECK5" in hex
             var version = new byte[] {0x42, 0x00, 0x00, 0x00}; // 66 in hex (little endian)
 
-            var finalArray = ECKey.Concat(version).Concat(y4).ToArray();
+            var finalArray = ECKey.Concat(version).Concat(rawKey).ToArray();
 
             return finalArray;
         }
@@ -106,22 +106,22 @@ namespace PRIBEVIO.Security
         {
             ECPublicKeyParameters publicParams = (ECPublicKeyParameters) keys.Public;
 
-            byte[] x1 = publicParams.Q.GetEncoded( false );
-            byte[] y1 = new byte[x1.Length - 1];
-            Array.Copy( x1, 1, y1, 0, y1.Length );
+            byte[] encodedPoint = publicParams.Q.GetEncoded( false );
+            byte[] rawKey = new byte[encodedPoint.Length - 1];
+            Array.Copy( encodedPoint, 1, rawKey, 0, rawKey.Length );
             
-            return y1;
+            return rawKey;
         }
 
         public byte[] GenerateSharedSecret(byte[] otherPartyPublicKey)
         {
             Debug.Assert(otherPartyPublicKey.Length >= 64);
 
-            byte[] x1 = new byte[1 + 64];
-            x1[0] = 0x04;
-            Array.Copy( otherPartyPublicKey, 0, x1, 1, 64);
+            byte[] encodedPoint = new byte[1 + 64];
+            encodedPoint[0] = 0x04;
+            Array.Copy( otherPartyPublicKey, 0, encodedPoint, 1, 64);
 
-            X9ECPoint secPoint = new X9ECPoint(domainParameters.Curve, x1);
+            X9ECPoint secPoint = new X9ECPoint(domainParameters.Curve, encodedPoint);
 
             ECPublicKeyParameters publicKey = new ECPublicKeyParameters(
                 secPoint.Point,
@@ -144,20 +144,20 @@ namespace PRIBEVIO.Security
         {
             Debug.Assert(otherPartyPublicKey.Length >= 64);
 
-            byte[] x1 = new byte[1 + 132];
-            x1[0] = 0x04;
-            Array.Copy(otherPartyPublicKey, 8, x1, 1, 132);
+            byte[] encodedPoint = new byte[1 + 132];
+            encodedPoint[0] = 0x04;
+            Array.Copy(otherPartyPublicKey, 8, encodedPoint, 1, 132);
 
-            X9ECPoint secPoint = new X9ECPoint(secureDomainParameters.Curve, x1);
+            X9ECPoint secPoint = new X9ECPoint(secureDomainParameters.Curve, encodedPoint);
 
             ECPublicKeyParameters publicKey = new ECPublicKeyParameters(
                 secPoint.Point,
                 secureDomainParameters);
 
             aKeyAgree.Init(aKeyPair.Private);
-            BigInteger agreement2U = aKeyAgree.CalculateAgreement(publicKey);
+            BigInteger agreement = aKeyAgree.CalculateAgreement(publicKey);
 
-            byte[] sharedKeyU = BigIntegers.AsUnsignedByteArray(aKeyAgree.GetFieldSize(), agreement2U);
+            byte[] sharedKeyU = BigIntegers.AsUnsignedByteArray(aKeyAgree.GetFieldSize(), agreement);
             
             byte[] sharedKey = new byte[sha.GetDigestSize()];
             
