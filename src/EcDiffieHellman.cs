@@ -95,9 +95,9 @@ namespace PRIBEVIO.Security
             Array.Copy(encodedPoint, 1, rawKey, 0, rawKey.Length);
 
             var ECKey = new byte[] {0x45, 0x43, 0x4B, 0x35}; // "ECK5" in hex
-            var version = new byte[] {0x42, 0x00, 0x00, 0x00}; // 66 in hex (little endian)
+            var keySize = new byte[] {0x42, 0x00, 0x00, 0x00}; // 66 in hex (little endian)
 
-            var finalArray = ECKey.Concat(version).Concat(rawKey).ToArray();
+            var finalArray = ECKey.Concat(keySize).Concat(rawKey).ToArray();
 
             return finalArray;
         }
@@ -170,10 +170,10 @@ namespace PRIBEVIO.Security
 
         public static BigInteger ComputeSharedSecret(string A, AsymmetricKeyParameter bPrivateKey, DHParameters internalParameters)
         {
-            var B = new DHPublicKeyParameters(new BigInteger(A), internalParameters);
+            var aPublicKey = new DHPublicKeyParameters(new BigInteger(A), internalParameters);
             var bKeyAgree = AgreementUtilities.GetBasicAgreement("DH");
             bKeyAgree.Init(bPrivateKey);
-            return bKeyAgree.CalculateAgreement(B);
+            return bKeyAgree.CalculateAgreement(aPublicKey);
         }
 
         /// <summary>
