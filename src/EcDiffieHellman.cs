@@ -84,7 +84,7 @@ namespace PRIBEVIO.Security
             aKeyPair = generatorSecure.GenerateKeyPair();
 
             aKeyAgree = AgreementUtilities.GetBasicAgreement(AlgorithmName);
-            aKeyAgree.Init((ECPrivateKeyParameters) aKeyPair.Private);
+            aKeyAgree.Init(aKeyPair.Private);
 
             var publicParams = (ECPublicKeyParameters) aKeyPair.Public;
 
@@ -97,9 +97,7 @@ namespace PRIBEVIO.Security
             var ECKey = new byte[] {0x45, 0x43, 0x4B, 0x35}; // "ECK5" in hex
             var keySize = new byte[] {0x42, 0x00, 0x00, 0x00}; // 66 in hex (little endian)
 
-            var finalArray = ECKey.Concat(keySize).Concat(rawKey).ToArray();
-
-            return finalArray;
+            return ECKey.Concat(keySize).Concat(rawKey).ToArray();
         }
 
         public byte[] GetPublicKeyBytes()
